@@ -64,8 +64,9 @@ namespace CsharpTracer
                 foreach (var s in b.Statements)
                 {
                     // Roslyn lines are zero-based, hence +1. The number is a position in the
-                    // generated wrapper text, not in the input file.
-                    int lineNum = s.GetLocation().GetLineSpan().StartLinePosition.Line + 1;
+                    // generated wrapper text, not in the input file, so it is read from the
+                    // original statement: a rewritten nested block is detached from that text.
+                    int lineNum = node.Statements[b.Statements.IndexOf(s)].GetLocation().GetLineSpan().StartLinePosition.Line + 1;
 
                     // We savagely inject LogState right before every single statement
                     var logStmt = (Microsoft.CodeAnalysis.CSharp.Syntax.StatementSyntax)
@@ -142,8 +143,11 @@ namespace CsharpTracer
                         // `Task<string>` and returns the captured text.
                         bodyLines.Add($"System.Func<string, Task<string>> {funcName} = async (input) => {{ Console.SetIn(new StringReader(input)); var sw = new System.IO.StringWriter(); var oldOut = Console.Out; Console.SetOut(sw); await (Task<string>)typeof(Program).GetMethod(\"{funcName}\", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null)!; Console.SetOut(oldOut); return sw.ToString(); }};");
                     }
-                    // Only the header line is dropped; the lines after it still pass through this
-                    // loop.
+                    // The header and its body are copied beside the type definitions, where the
+                    // delegate above finds the method.
+                    inGlobal = true;
+                    globals.Add(line);
+                    braceBalance += line.Count(c => c == '{') - line.Count(c => c == '}');
                     continue; // Don't put function definition in Main!
                 }
 
@@ -151,15 +155,15 @@ namespace CsharpTracer
                 bodyLines.Add(line);
             }
 
-            // The generated `Program` redeclares the static fields, and adds an empty `LogState`,
-            // so that the injected `Program.LogState(...)` calls compile against it.
+            // The generated `Program` redeclares the static fields, and adds a `LogState` that hands
+            // on to the host's, so that the injected `Program.LogState(...)` calls compile against it.
             var wrapped = string.Join("\n", usings) + "\n";
             wrapped += "public class Program {\n";
             wrapped += "public static System.Collections.Generic.Dictionary<long, object> _heap = new();\n";
             wrapped += "public static System.Collections.Generic.Dictionary<object, long> _objectIds = new();\n";
             wrapped += "public static System.Collections.Generic.List<object> _trace = new();\n";
             wrapped += "public static System.IO.StringWriter _stdout = new System.IO.StringWriter();\n";
-            wrapped += "public static void LogState(int line, string func, System.Collections.Generic.Dictionary<string, object> locals) {}\n";
+            wrapped += "public static void LogState(int line, string func, System.Collections.Generic.Dictionary<string, object> locals) => CsharpTracer.Program.LogState(line, func, locals);\n";
 
             // Put global type definitions back inside Program class! They have natural, strict closure access
             wrapped += string.Join("\n", globals) + "\n";
@@ -179,7 +183,7 @@ namespace CsharpTracer
             var root = tree.GetRoot();
 
             // Every block is rewritten, including method bodies in copied types and the delegate
-            // bodies. The empty `LogState` stub has no statements, so nothing is injected into it.
+            // bodies. The `LogState` stub has an expression body, so nothing is injected into it.
             root = new StrictScopeRewriter().Visit(root);
 
             // Full-string output keeps trivia, so the text reparsed below has the same line layout
@@ -201,6 +205,7 @@ namespace CsharpTracer
                     {
                         try { references.Add(Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(assemblyPath)); } catch { }
                     }
+                    references.Add(Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(typeof(Program).Assembly.Location));
 
                     var compilation = Microsoft.CodeAnalysis.CSharp.CSharpCompilation.Create(
                         "TraceAssembly",
@@ -240,6 +245,7 @@ namespace CsharpTracer
                     var type = assembly.GetType("Program");
                     var mainM = type?.GetMethod("Main");
                     if (mainM != null) {
+                        Console.SetOut(_stdout);
                         // `Invoke` returns the `Task` from the async `Main`. `Wait` blocks on it,
                         // and a failure inside surfaces as an exception caught below.
                         var task = (Task)mainM.Invoke(null, null)!;

@@ -16,6 +16,9 @@ namespace CsharpTracer
         public static Dictionary<long, object> _heap = new Dictionary<long, object>();
         public static Dictionary<object, long> _objectIds = new Dictionary<object, long>();
         private static long _nextId = 1;
+        // Ids whose heap entry the current step has rebuilt, so an object that refers to itself
+        // is encoded once per step.
+        private static HashSet<long> _encoded = new HashSet<long>();
         public static List<object> _trace = new List<object>();
         public static StringWriter _stdout = new StringWriter();
 
@@ -31,6 +34,7 @@ namespace CsharpTracer
             frame["func_name"] = func;
             frame["frame_id"] = 0;
             var encodedLocals = new Dictionary<string, object>();
+            _encoded.Clear();
             var orderedVarnames = new List<object>();
 
             foreach (var kv in locals)
@@ -81,11 +85,15 @@ namespace CsharpTracer
                                 foreach (var innerStmt in blockSyntax.Statements)
                                 {
                                     if (innerStmt == current) break;
+                                    // Only what a declaration, an expression statement or an if condition declares stays
+                                    // in scope after it: not a loop's variables, nor those of a nested block or lambda.
+                                    if (!(innerStmt is LocalDeclarationStatementSyntax || innerStmt is ExpressionStatementSyntax || innerStmt is IfStatementSyntax)) continue;
+                                    var own = innerStmt.DescendantNodes(n => n == innerStmt || !(n is StatementSyntax || n is AnonymousFunctionExpressionSyntax || n is SwitchExpressionArmSyntax)).ToList();
 
-                                    foreach (var v in innerStmt.DescendantNodes().OfType<VariableDeclaratorSyntax>())
+                                    foreach (var v in own.OfType<VariableDeclaratorSyntax>())
                                         visibleLocals.Add(v.Identifier.Text);
 
-                                    foreach (var d in innerStmt.DescendantNodes().OfType<SingleVariableDesignationSyntax>())
+                                    foreach (var d in own.OfType<SingleVariableDesignationSyntax>())
                                         visibleLocals.Add(d.Identifier.Text);
                                 }
                             }
@@ -108,7 +116,10 @@ namespace CsharpTracer
                             string dictEntries = string.Join(", ", visibleLocals.Select(v => $"{{ \"{v}\", (object)({v}) }}"));
 
                             string traceCode = $"try {{ CsharpTracer.Program.LogState({line}, \"Main\", new Dictionary<string, object> {{ {dictEntries} }}); }} catch {{}}";
-                            newStatements.Add(SyntaxFactory.ParseStatement(traceCode));
+                            // The log stays on its statement's line, so the one after the last statement of
+                            // `Main` is not commented out with `Main`'s closing brace.
+                            newStatements[newStatements.Count - 1] = visited.WithoutTrailingTrivia();
+                            newStatements.Add(SyntaxFactory.ParseStatement(traceCode).WithTrailingTrivia(visited.GetTrailingTrivia()));
                         }
                     }
                 }
@@ -197,7 +208,9 @@ namespace CsharpTracer
             {
                 id = _nextId++;
                 _objectIds[val] = id;
-
+            }
+            if (_encoded.Add(id))
+            {
                 if (val is System.Collections.IEnumerable enumerable)
                 {
                     var listRepresentation = new List<object> { "LIST" };
