@@ -103,18 +103,19 @@ namespace CsharpTracer
             foreach (var line in lines)
             {
                 var t = line.TrimStart();
-                // Every line whose trimmed text starts with "using " lands here, wherever it
-                // appears in the file.
-                if (t.StartsWith("using ")) { usings.Add(line); continue; }
+                // Every using directive lands here, wherever it appears in the file; a using
+                // statement or declaration stays where it is.
+                if (Regex.IsMatch(t, @"^using\s+(?:static\s+)?[\w.]+\s*(?:=[^;]*)?;")) { usings.Add(line); continue; }
 
                 // Attribute global class, struct, and enum definitions
-                bool isClassOrEnum = Regex.IsMatch(t, @"^(?:public\s+)?(?:static\s+)?(?:partial\s+)?(?:class|struct|enum)\s+") && !t.Contains("Program");
+                bool isClassOrEnum = Regex.IsMatch(t, @"^(?:(?:public|internal|static|abstract|sealed|partial|readonly)\s+)*(?:class|struct|enum|interface|record)\s+(?!Program\b)");
                 // The header line starts the type and its braces count at once. For example,
                 // "class A {" gives balance 1, and a later line "}" brings it back to 0, which
-                // ends the copy.
+                // ends the copy. A header that closes itself, such as "class A { }" or
+                // "record P(int X);", ends it at once.
                 if (isClassOrEnum)
                 {
-                    inGlobal = true;
+                    inGlobal = braceBalance + line.Count(c => c == '{') - line.Count(c => c == '}') > 0 || !t.Contains('{') && !t.TrimEnd().EndsWith(";");
                     globals.Add(line);
                     braceBalance += line.Count(c => c == '{') - line.Count(c => c == '}');
                     continue;
@@ -131,7 +132,7 @@ namespace CsharpTracer
                 }
 
                 // Expose top-level functions as callable locals (so we can trace them!)
-                var m = Regex.Match(t, @"^(?:public\s+|private\s+|static\s+)*[\w<>\[\]]+\s+(\w+)\s*\(");
+                var m = Regex.Match(t, @"^(?:public\s+|private\s+|static\s+)*(?!(?:return|await|new|else|throw)\b)[\w<>\[\]]+\s+(\w+)\s*\(");
                 if (m.Success)
                 {
                     var funcName = m.Groups[1].Value;
@@ -145,7 +146,7 @@ namespace CsharpTracer
                     }
                     // The header and its body are copied beside the type definitions, where the
                     // delegate above finds the method.
-                    inGlobal = true;
+                    inGlobal = braceBalance + line.Count(c => c == '{') - line.Count(c => c == '}') > 0 || !t.Contains('{') && !t.TrimEnd().EndsWith(";");
                     globals.Add(line);
                     braceBalance += line.Count(c => c == '{') - line.Count(c => c == '}');
                     continue; // Don't put function definition in Main!
@@ -221,9 +222,9 @@ namespace CsharpTracer
                     {
                         // Only Error-severity diagnostics are joined; warnings are left out.
                         var fatal = string.Join("\n", result.Diagnostics.Where(d => d.Severity == Microsoft.CodeAnalysis.DiagnosticSeverity.Error).Select(d => d.ToString()));
-                        // `Replace` rewrites every ".cs" in the path. For example, "demo.cs"
+                        // The extension is dropped from the file name alone. For example, "demo.cs"
                         // becomes "demo_trace.json".
-                        var errorTracePath = args[0].Replace(".cs", "_trace.json");
+                        var errorTracePath = Path.ChangeExtension(args[0], null) + "_trace.json";
                         // The entry has the same shape as a `LogState` entry, so a consumer reads
                         // failures the same way as steps.
                         File.WriteAllText(errorTracePath, JsonSerializer.Serialize(new[] { new
@@ -252,7 +253,7 @@ namespace CsharpTracer
                         task.Wait();
                     }
 
-                    var tracePath = args[0].Replace(".cs", "_trace.json");
+                    var tracePath = Path.ChangeExtension(args[0], null) + "_trace.json";
                     // Serializes the host class's own static `_trace` list.
                     File.WriteAllText(tracePath, JsonSerializer.Serialize(Program._trace, new JsonSerializerOptions { WriteIndented = true }));
                 }
@@ -260,7 +261,7 @@ namespace CsharpTracer
                 {
                     // Load and run failures also land here under the same "COMPILE ERROR" header,
                     // with `ex.ToString()` supplying the type, message and stack.
-                    var errorTracePath = args[0].Replace(".cs", "_trace.json");
+                    var errorTracePath = Path.ChangeExtension(args[0], null) + "_trace.json";
                     File.WriteAllText(errorTracePath, JsonSerializer.Serialize(new[] { new
                     {
                         line = 1,

@@ -74,6 +74,8 @@ namespace CsharpTracer
                         newStatements.Add(visited);
 
                         var visibleLocals = new HashSet<string>();
+                        var unassigned = new HashSet<string>();
+                        var assigned = new HashSet<string>();
                         SyntaxNode current = stmt;
                         while (current != null)
                         {
@@ -82,6 +84,10 @@ namespace CsharpTracer
 
                             if (parent is BlockSyntax blockSyntax)
                             {
+                                // Main's own block becomes the script's top level, whose variables can be read before
+                                // they are assigned; in other blocks a local without a value, or a pattern's variable,
+                                // is only read once a plain assignment before this statement has given it one.
+                                bool topLevel = blockSyntax.Parent is MethodDeclarationSyntax { Identifier.Text: "Main" };
                                 foreach (var innerStmt in blockSyntax.Statements)
                                 {
                                     if (innerStmt == current) break;
@@ -91,10 +97,13 @@ namespace CsharpTracer
                                     var own = innerStmt.DescendantNodes(n => n == innerStmt || !(n is StatementSyntax || n is AnonymousFunctionExpressionSyntax || n is SwitchExpressionArmSyntax)).ToList();
 
                                     foreach (var v in own.OfType<VariableDeclaratorSyntax>())
-                                        visibleLocals.Add(v.Identifier.Text);
+                                        (v.Initializer != null || topLevel ? visibleLocals : unassigned).Add(v.Identifier.Text);
 
                                     foreach (var d in own.OfType<SingleVariableDesignationSyntax>())
-                                        visibleLocals.Add(d.Identifier.Text);
+                                        (d.Parent is PatternSyntax && !topLevel ? unassigned : visibleLocals).Add(d.Identifier.Text);
+
+                                    if (innerStmt is ExpressionStatementSyntax { Expression: AssignmentExpressionSyntax { Left: IdentifierNameSyntax a } })
+                                        assigned.Add(a.Identifier.Text);
                                 }
                             }
                             else if (parent is ForEachStatementSyntax fes && fes.Statement == current)
@@ -110,6 +119,7 @@ namespace CsharpTracer
                             current = parent;
                         }
 
+                        visibleLocals.UnionWith(unassigned.Intersect(assigned));
                         if (visibleLocals.Any())
                         {
                             int line = stmt.GetLocation().GetMappedLineSpan().StartLinePosition.Line + 1;
@@ -211,7 +221,8 @@ namespace CsharpTracer
             }
             if (_encoded.Add(id))
             {
-                if (val is System.Collections.IEnumerable enumerable)
+                // Only collections are listed: enumerating a lazy query or a generator would rerun it, or never end.
+                if (val is System.Collections.IEnumerable enumerable && (val is System.Collections.ICollection || type.GetInterface("ICollection`1") != null))
                 {
                     var listRepresentation = new List<object> { "LIST" };
                     foreach (var item in enumerable)
@@ -233,7 +244,9 @@ namespace CsharpTracer
             if (obj == null) return "null";
             if (obj is string s) return "\"" + EscapeJson(s) + "\"";
             if (obj is bool b) return b.ToString().ToLower();
-            if (obj is sbyte || obj is byte || obj is short || obj is ushort || obj is int || obj is uint || obj is long || obj is ulong || obj is float || obj is double || obj is decimal) return obj.ToString();
+            if (obj is sbyte || obj is byte || obj is short || obj is ushort || obj is int || obj is uint || obj is long || obj is ulong || obj is float || obj is double || obj is decimal)
+                // JSON has no NaN or Infinity, so those go as strings; numbers keep the invariant '.' whatever the culture.
+                return obj is double dbl && !double.IsFinite(dbl) || obj is float flt && !float.IsFinite(flt) ? "\"" + Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture) + "\"" : Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture);
 
             if (obj is System.Collections.IDictionary dict)
             {
