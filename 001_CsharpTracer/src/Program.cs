@@ -115,9 +115,9 @@ namespace CsharpTracer
                 // "record P(int X);", ends it at once.
                 if (isClassOrEnum)
                 {
-                    inGlobal = braceBalance + line.Count(c => c == '{') - line.Count(c => c == '}') > 0 || !t.Contains('{') && !t.TrimEnd().EndsWith(";");
                     globals.Add(line);
                     braceBalance += line.Count(c => c == '{') - line.Count(c => c == '}');
+                    inGlobal = braceBalance > 0 || !t.Contains('{') && !t.TrimEnd().EndsWith(";");
                     continue;
                 }
 
@@ -146,9 +146,9 @@ namespace CsharpTracer
                     }
                     // The header and its body are copied beside the type definitions, where the
                     // delegate above finds the method.
-                    inGlobal = braceBalance + line.Count(c => c == '{') - line.Count(c => c == '}') > 0 || !t.Contains('{') && !t.TrimEnd().EndsWith(";");
                     globals.Add(line);
                     braceBalance += line.Count(c => c == '{') - line.Count(c => c == '}');
+                    inGlobal = braceBalance > 0 || !t.Contains('{') && !t.TrimEnd().EndsWith(";");
                     continue; // Don't put function definition in Main!
                 }
 

@@ -245,8 +245,11 @@ namespace CsharpTracer
             if (obj is string s) return "\"" + EscapeJson(s) + "\"";
             if (obj is bool b) return b.ToString().ToLower();
             if (obj is sbyte || obj is byte || obj is short || obj is ushort || obj is int || obj is uint || obj is long || obj is ulong || obj is float || obj is double || obj is decimal)
-                // JSON has no NaN or Infinity, so those go as strings; numbers keep the invariant '.' whatever the culture.
-                return obj is double dbl && !double.IsFinite(dbl) || obj is float flt && !float.IsFinite(flt) ? "\"" + Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture) + "\"" : Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture);
+            {
+                // Numbers keep the invariant '.' whatever the culture; JSON has no NaN or Infinity, so those go as strings.
+                var number = Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture);
+                return obj is double dbl && !double.IsFinite(dbl) || obj is float flt && !float.IsFinite(flt) ? "\"" + number + "\"" : number;
+            }
 
             if (obj is System.Collections.IDictionary dict)
             {
