@@ -69,8 +69,7 @@ namespace CsharpTracer
                     int lineNum = node.Statements[b.Statements.IndexOf(s)].GetLocation().GetLineSpan().StartLinePosition.Line + 1;
 
                     // We savagely inject LogState right before every single statement
-                    var logStmt = (Microsoft.CodeAnalysis.CSharp.Syntax.StatementSyntax)
-                        SyntaxFactory.ParseStatement($"Program.LogState({lineNum}, \"Main\", new System.Collections.Generic.Dictionary<string, object> {{}});\n");
+                    var logStmt = SyntaxFactory.ParseStatement($"Program.LogState({lineNum}, \"Main\", new System.Collections.Generic.Dictionary<string, object> {{}});\n");
 
                     // The log call goes before its statement, so each entry marks a line about to
                     // run. The doubled braces in the interpolated string produce an empty `{}`

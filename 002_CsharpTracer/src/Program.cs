@@ -236,7 +236,7 @@ namespace CsharpTracer
                     _heap[id] = new List<object> { "INSTANCE", type.Name };
                 }
             }
-            return new List<object> { "REF", (int)id };
+            return new List<object> { "REF", id };
         }
 
         private static string JsonSerialize(object obj)
