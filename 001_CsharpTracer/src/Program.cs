@@ -107,12 +107,12 @@ namespace CsharpTracer
                 if (Regex.IsMatch(t, @"^using\s+(?:static\s+)?[\w.]+\s*(?:=[^;]*)?;")) { usings.Add(line); continue; }
 
                 // Attribute global class, struct, and enum definitions
-                bool isClassOrEnum = Regex.IsMatch(t, @"^(?:(?:public|internal|static|abstract|sealed|partial|readonly)\s+)*(?:class|struct|enum|interface|record)\s+(?!Program\b)");
+                bool isTypeDefinition = Regex.IsMatch(t, @"^(?:(?:public|internal|static|abstract|sealed|partial|readonly)\s+)*(?:class|struct|enum|interface|record)\s+(?!Program\b)");
                 // The header line starts the type and its braces count at once. For example,
                 // "class A {" gives balance 1, and a later line "}" brings it back to 0, which
                 // ends the copy. A header that closes itself, such as "class A { }" or
                 // "record P(int X);", ends it at once.
-                if (isClassOrEnum)
+                if (isTypeDefinition)
                 {
                     globals.Add(line);
                     braceBalance += line.Count(c => c == '{') - line.Count(c => c == '}');
